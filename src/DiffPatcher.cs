@@ -30,7 +30,8 @@ namespace TorreNia
 			// folder of that name is wiped first.
 			DirectoryInfo newDirInfo = new DirectoryInfo(zipFile.Replace(".zip", ""));
 
-			logWriter = new StreamWriter(File.Create( Path.Combine(Path.GetTempPath(), "ZalleliaDiffPatchLog_" + String.Format("{0:dd-MM-yyyy_HH-mm-ss}", DateTime.Now) + ".txt")));
+			// Archives applied within the same second share one log file, so it is appended to.
+			logWriter = new StreamWriter(File.Open( Path.Combine(Path.GetTempPath(), "ZalleliaDiffPatchLog_" + String.Format("{0:dd-MM-yyyy_HH-mm-ss}", DateTime.Now) + ".txt"), FileMode.Append));
 
 			if (!oldDirInfo.Exists) { Log("Directory does not exist:"); Log(oldDirInfo.FullName); logWriter.Close();  return; }
 			if (!zipFileInfo.Exists) { Log("Path-File doesn't exist:"); Log(zipFile);  logWriter.Close(); return; }
@@ -45,14 +46,13 @@ namespace TorreNia
 				// The bar's maximum is the number of files in the archive, although ".del" markers
 				// for files already gone never advance it.
 				SetProgressRange(Directory.GetFiles(newDirInfo.FullName, "*.*", SearchOption.AllDirectories).Length);
-				SetProgressPos(0);
+				SetProgressPos(progPos = 0);
 
 				ApplyPatchToDirectory(oldDirInfo, newDirInfo, debug);
+
+				// A refused archive is never unpacked, so only an unpacked folder is removed.
+				newDirInfo.Delete(true);
 			}
-			
-			// Runs even if unpacking failed, so the unpacked folder is always removed before
-			// returning.
-			newDirInfo.Delete(true);
 
 			Log("Fertig");
 			logWriter.Close();
@@ -115,8 +115,7 @@ namespace TorreNia
 					}
 					else
 					{
-						// Nested levels always log, whatever the caller passed as debug.
-						ApplyPatchToDirectory(newOldDirInfo, d, true);
+						ApplyPatchToDirectory(newOldDirInfo, d, debug);
 					}
 				}
 			}
