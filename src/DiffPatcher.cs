@@ -66,7 +66,7 @@ namespace TorreNia
 			DirectoryInfo sardecompress_dstInfo = new DirectoryInfo(destDir);
 			if (sardecompress_dstInfo.Exists) { sardecompress_dstInfo.Delete(); }
 
-			Ionic.Zip.ZipFile packFile = Ionic.Zip.ZipFile.Read(sourceZip);
+			using Ionic.Zip.ZipFile packFile = Ionic.Zip.ZipFile.Read(sourceZip);
 
 			string destRoot = Path.GetFullPath(destDir);
 			if (!destRoot.EndsWith(Path.DirectorySeparatorChar.ToString())) { destRoot += Path.DirectorySeparatorChar; }
@@ -102,7 +102,7 @@ namespace TorreNia
 					if (debug) { Log("Directory not within newest version and thus has to be deleted:"); Log(Path.Combine(patchDir.FullName, d.Name.Replace(".del", ""))); }
 
 					DirectoryInfo oldDirInfo = new DirectoryInfo(Path.Combine(oldDir.FullName, d.Name.Replace(".del", "")));
-					oldDirInfo.Delete(true);
+					if (oldDirInfo.Exists) { oldDirInfo.Delete(true); }
 				}
 				else //continue recursively
 				{
@@ -190,7 +190,7 @@ namespace TorreNia
 
 		static void ApplyPatchToFile(FileInfo sourceFile, FileInfo diffFile, FileInfo destFile, bool debug)
 		{
-			Process proc = new Process();
+			using Process proc = new Process();
 			proc.StartInfo.FileName = xdeltaLocation;
 			proc.StartInfo.Arguments = "-d -f -v -s \"" + sourceFile.FullName + "\" \"" + diffFile.FullName + "\" \"" + destFile.FullName + "\"";
 			proc.StartInfo.RedirectStandardError = true;

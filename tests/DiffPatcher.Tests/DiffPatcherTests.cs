@@ -76,7 +76,7 @@ namespace TorreNia.Tests
 			Write("gone/y.txt", "y");
 			Write("keep.txt", "keep");
 			Zip("patch.zip", ("a.txt.vcdiff", Delta("a old", "a new")), ("sub/b.txt.vcdiff", Delta("b old", "b new")), ("del.txt.del", ""),
-				("gone.del/", null), ("keep.txt", "other"), ("added.txt", "added"), ("newdir/deep/n.txt", "n"));
+				("gone.del/", null), ("absent.del/", null), ("keep.txt", "other"), ("added.txt", "added"), ("newdir/deep/n.txt", "n"));
 
 			Assert.Equal(0, Run().code);
 
