@@ -80,13 +80,11 @@ namespace TorreNia
 				{
 					Log("Zip-file entry lies outside the target directory:");
 					Log(entry.FileName);
-					packFile.Dispose();
 					return false;
 				}
 			}
 
 			packFile.ExtractAll(destDir);
-			packFile.Dispose();
 
 			return true;
 		}
