@@ -60,11 +60,11 @@ namespace TorreNia
 
 		static bool DecompressZipToDirectory(string sourceZip, string destDir)
 		{
-			FileInfo sardecompress_srcInfo = new FileInfo(sourceZip);
-			if (!sardecompress_srcInfo.Exists) { Log("Zip-file doesn't exist"); return false; }
+			FileInfo srcInfo = new FileInfo(sourceZip);
+			if (!srcInfo.Exists) { Log("Zip-file doesn't exist"); return false; }
 
-			DirectoryInfo sardecompress_dstInfo = new DirectoryInfo(destDir);
-			if (sardecompress_dstInfo.Exists) { sardecompress_dstInfo.Delete(); }
+			DirectoryInfo dstInfo = new DirectoryInfo(destDir);
+			if (dstInfo.Exists) { dstInfo.Delete(); }
 
 			using Ionic.Zip.ZipFile packFile = Ionic.Zip.ZipFile.Read(sourceZip);
 
