@@ -226,7 +226,7 @@ namespace TorreNia
 
             // The range is packed into lParam with the low word as minimum 0 and the high word as
             // maximum, e.g. 300 becomes 300 << 16.
-            PostMessage(progressPtr, PBM_SETRANGE, (IntPtr)0, (IntPtr)(max << 16));
+            PostMessage(progressPtr, PBM_SETRANGE, IntPtr.Zero, (IntPtr)(max << 16));
         }
 
         public static void SetProgressPos( int pos )
@@ -236,7 +236,7 @@ namespace TorreNia
 				return;
 			}
 
-            PostMessage(progressPtr, PBM_SETPOS, (IntPtr)pos, (IntPtr)0);
+            PostMessage(progressPtr, PBM_SETPOS, (IntPtr)pos, IntPtr.Zero);
 		}
 
         public static void Log( string msg )
